@@ -9,6 +9,7 @@ namespace PstMergeApp.ToolDetails
         public static string ToolTile { get; } = "Solrevo PST Merge";
         public static int ToolId = 5;
         public static string ToolName = "Solrevo PST Merge";
+        public static string ToolVersion = "1.0";
         public static int ModuleId = 5;
         public static string ModuleName = "Solrevo PST Merge";
         public static string Copyright = "Copyright © 2026 Solrevo Private Limited.";
