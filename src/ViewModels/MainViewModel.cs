@@ -862,7 +862,8 @@ namespace PstMergeApp.ViewModels
                 string folderPath = dialog.SelectedPath;
                 DirectoryInfo dir = new DirectoryInfo(folderPath);
 
-                foreach (FileInfo file in dir.GetFiles("*.pst", SearchOption.AllDirectories))
+                // Folders that can't be read, such as those of other profiles, are skipped.
+                foreach (FileInfo file in dir.GetFiles("*.pst", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 }))
                 {
                     if (IsDuplicateFile(file.FullName))
                         continue;
@@ -1323,8 +1324,9 @@ namespace PstMergeApp.ViewModels
 
                 // The stop branch: when the user stopped the run, every row becomes "Aborted by
                 // user" and the stop message appears only if StopMergeProcess has not already
-                // shown it.
-                if (_isProcessStopped)
+                // shown it. A worker failure also sets _isProcessStopped, so it is left to the
+                // failure branch below.
+                if (_isProcessStopped && !_isMergeFailed)
                 {
                     CurrentStep = 4;
 
@@ -1423,8 +1425,8 @@ namespace PstMergeApp.ViewModels
                 }
 
                 // Every row of the processed sources is set to Completed, overwriting the statuses
-                // written by the worker during the run.
-                foreach (var pst in selectedFiles)
+                // written by the worker during the run, except a source it marked Failed.
+                foreach (var pst in selectedFiles.Where(file => MergeViewModel.GetMergeInfoItem(file)?.Status != "Failed"))
                 {
                     MergeViewModel.UpdatePstStatus(pst, "Completed");
                 }
@@ -1832,7 +1834,7 @@ namespace PstMergeApp.ViewModels
                     return;
                 }
 
-                foreach (var pst in selectedFiles)
+                foreach (var pst in selectedFiles.Where(file => MergeViewModel.GetMergeInfoItem(file)?.Status != "Failed"))
                 {
                     MergeViewModel.UpdatePstStatus(pst, "Completed");
                 }
@@ -1943,6 +1945,7 @@ namespace PstMergeApp.ViewModels
             try
             {
                 m_SetForAllwedFolderForProcess.Clear();
+                m_SetForFolderToBePreservedInDestinationFile.Clear();
 
                 if (filterVM == null)
                     throw new ArgumentNullException(nameof(filterVM));
@@ -2170,8 +2173,8 @@ namespace PstMergeApp.ViewModels
         /// Copies one source folder and its subtree into targetFolder and returns the number of
         /// messages added. The parameter named currentFolderPath carries the selection key and
         /// desPath the formatted-path prefix. Through the ref flag it tells the caller whether the
-        /// destination folder should be kept; the caller deletes it otherwise unless the formatted
-        /// path was recorded as preserved.
+        /// destination folder should be kept; the caller deletes it otherwise, when it created it
+        /// and the formatted path was not recorded as preserved.
         /// </summary>
         private int CopyAllFolders(FolderInfo sourceFolder, FolderInfo targetFolder, PersonalStorage sourcePst, FilterViewModel filterVM, Dictionary<FolderInfo, HashSet<string>> Dict_ForSubjectDuplicacy, string currentFolderPath, string pstPath, ref bool isFolderToBePreserved,string desPath, Action<int> progressItemCopied = null)
         {
@@ -2324,11 +2327,10 @@ namespace PstMergeApp.ViewModels
                 var subFolders = sourceFolder.GetSubFolders();
                 foreach (FolderInfo subFolder in subFolders)
                 {
-                    // Set to true before each child; the recursive call overwrites it from that
-                    // child's selection entry. Because the same ref variable is passed further
-                    // down, its value after the call reflects the last folder decided in that
-                    // subtree.
-                    isFolderToBePreserved = true;
+                    // Each child gets its own flag, true until the recursive call sets it from
+                    // that child's selection entry and its own kept children; a kept child also
+                    // keeps this folder.
+                    bool isSubFolderToBePreserved = true;
                     //only for folder preserved
                     string FormattedsubFolderPath = sourceFormattedPath + subFolder.DisplayName;
                     string currentSubFolderPath = currentFolderPath + subFolder.DisplayName;
@@ -2338,7 +2340,10 @@ namespace PstMergeApp.ViewModels
 
 
                     // Reuses an existing subfolder whose name matches ignoring case, which is what
-                    // merges folders of the same name coming from different sources.
+                    // merges folders of the same name coming from different sources. A folder that
+                    // was already there, such as one of an existing destination file, is never
+                    // deleted below.
+                    bool isNewSubFolder = !FolderExists(targetFolder, subFolder.DisplayName);
                     var destSubFolder = GetOrCreateSubFolderSafe(targetFolder, subFolder.DisplayName);
 
                     copiedCount += CopyAllFolders(
@@ -2349,19 +2354,20 @@ namespace PstMergeApp.ViewModels
                         Dict_ForSubjectDuplicacy,
                         currentSubFolderPath,
                         pstPath,
-                        ref isFolderToBePreserved,
+                        ref isSubFolderToBePreserved,
                         sourceFormattedPath,
                         progressItemCopied
                     );
+                    isFolderToBePreserved |= isSubFolderToBePreserved;
                     // A destination subfolder reported as not kept is deleted unless its formatted
                     // path was recorded as preserved. Example: source A selected its Inbox/Work
                     // folder and source B did not; while B is processed the path "InboxWork" is
                     // already in the set, so the folder filled from A survives.
-                    if (!isFolderToBePreserved)
+                    if (!isSubFolderToBePreserved)
                     {
                         try
                         {
-                            if (!m_SetForFolderToBePreservedInDestinationFile.Contains(FormattedsubFolderPath))
+                            if (isNewSubFolder && !m_SetForFolderToBePreservedInDestinationFile.Contains(FormattedsubFolderPath))
                             {
                                 targetFolder.DeleteChildItem(destSubFolder.EntryId);
                             }
@@ -3111,7 +3117,8 @@ namespace PstMergeApp.ViewModels
                 var subFolders = sourceRoot.GetSubFolders();
                 foreach (FolderInfo subFolder in subFolders)
                 {
-                    isFolderToBePreserved = true;
+                    // Each child has its own flag; a kept child also keeps this folder.
+                    bool isSubFolderToBePreserved = true;
                     string currentSubFolderPath = currentFolderPath + subFolder.DisplayName;
                     if (ShouldSkipFolder(subFolder, filterVM))
                         continue;
@@ -3147,13 +3154,14 @@ namespace PstMergeApp.ViewModels
                         Dict_ForSubjectDuplicacy,
                         currentSubFolderPath,
                         pstPath,
-                        ref isFolderToBePreserved,
+                        ref isSubFolderToBePreserved,
                         progressItemCopied
                     );
+                    isFolderToBePreserved |= isSubFolderToBePreserved;
 
                     // There is no preserved-path check here; the folder is deleted whenever the
                     // flag came back false.
-                    if (!isFolderToBePreserved)
+                    if (!isSubFolderToBePreserved)
                     {
                         try
                         {
@@ -3288,7 +3296,7 @@ namespace PstMergeApp.ViewModels
         /// the output folder of the same name, records it in m_outputFolderSelectionKeyMap and
         /// calls CopyAllFoldersWithSplit, which may close the part and open the next one. After all
         /// sources the unselected folders are removed from the last open part, and finally that
-        /// part is disposed. Exceptions are only logged, without setting the failure flags.
+        /// part is disposed. Exceptions are logged and raise the failure and stop flags.
         /// </summary>
         private void MergePstFilesWithSplit(List<string> selectedFiles, string finalOutputPath, FilterViewModel filterVM, long splitSizeBytes, Action<int> progressCallback)
         {
@@ -3427,6 +3435,8 @@ namespace PstMergeApp.ViewModels
             catch (Exception ex)
             {
                 CLogger.GetObject().WriteLog(ex.Message);
+                _isMergeFailed = true;
+                _isProcessStopped = true;
             }
             finally
             {
@@ -3437,8 +3447,8 @@ namespace PstMergeApp.ViewModels
         /// <summary>
         /// Walks the top-level output folders from the last index down, so deleting one does not
         /// shift the folders not yet visited. An untracked folder is kept and only its subtree is
-        /// checked; a tracked folder whose selection entry is explicitly false is deleted with its
-        /// subtree; otherwise its subtree is checked.
+        /// checked; a tracked folder whose selection entry is explicitly false has its subtree
+        /// checked and is deleted when no subfolder is left in it; otherwise its subtree is checked.
         /// </summary>
         private void RemoveUnSelectedFoldersFromPst(PersonalStorage DesPst)
         {
@@ -3467,11 +3477,14 @@ namespace PstMergeApp.ViewModels
 
                         string selectionKey = m_outputFolderSelectionKeyMap[folderKey];
 
-                        // Folder is tracked but unselected => remove it
+                        // Folder is tracked but unselected => remove it, unless a selected subfolder
+                        // is still in it once its own subfolders are checked
                         if (m_dictForFolderSelection.ContainsKey(selectionKey) &&
                             m_dictForFolderSelection[selectionKey] == false)
                         {
-                            rootfolder.DeleteChildItem(folder.EntryId);
+                            RemoveAllSubFolders(folder);
+                            if (folder.GetSubFolders().Count == 0)
+                                rootfolder.DeleteChildItem(folder.EntryId);
                         }
                         else
                         {
@@ -3491,7 +3504,8 @@ namespace PstMergeApp.ViewModels
         }
         /// <summary>
         /// Applies the same rule one level down and recursively: only tracked children whose
-        /// selection entry is false are deleted, all others are kept and searched further.
+        /// selection entry is false, and that keep no subfolder, are deleted; all others are kept
+        /// and searched further.
         /// </summary>
         private void RemoveAllSubFolders(FolderInfo parentFolder)
         {
@@ -3517,7 +3531,9 @@ namespace PstMergeApp.ViewModels
                         if (m_dictForFolderSelection.ContainsKey(selectionKey) &&
                             m_dictForFolderSelection[selectionKey] == false)
                         {
-                            parentFolder.DeleteChildItem(folder.EntryId);
+                            RemoveAllSubFolders(folder);
+                            if (folder.GetSubFolders().Count == 0)
+                                parentFolder.DeleteChildItem(folder.EntryId);
                         }
                         else
                         {
@@ -3762,9 +3778,10 @@ namespace PstMergeApp.ViewModels
             {
                 foreach (FolderInfo subFolder in sourceFolder.GetSubFolders())
                 {
-                    // Reset to true before each child; the recursion overwrites it from the
-                    // child's selection entry.
-                    isFolderToBePreserved = true;
+                    // Each child has its own flag, true until the recursion sets it from the
+                    // child's selection entry and its kept children; a kept child also keeps this
+                    // folder.
+                    bool isSubFolderToBePreserved = true;
 
                     string currentSubPath = currentFilePath + subFolder.DisplayName;
                     string subFolderName = subFolder.DisplayName?.Trim().ToLower() ?? "";
@@ -3814,17 +3831,21 @@ namespace PstMergeApp.ViewModels
                         updatedCurrentFolderPath,
                         destSubFolder,
                         currentSubPath,
-                        ref isFolderToBePreserved,
+                        ref isSubFolderToBePreserved,
                         Dict_ForSubjectDuplicacy,
                         progressItemCopied
                     );
+                    isFolderToBePreserved |= isSubFolderToBePreserved;
 
-                    // The child's output folder is deleted when the ref flag came back false.
-                    if (!isFolderToBePreserved)
+                    // The child's output folder is deleted when the ref flag came back false. Both
+                    // folders are looked up again in the current part, because a rollover may
+                    // have closed the part that targetFolder and destSubFolder belong to.
+                    if (!isSubFolderToBePreserved)
                     {
                         try
                         {
-                            targetFolder.DeleteChildItem(destSubFolder.EntryId);
+                            targetFolder = RefreshTargetFolder(outputPst, currentFolderPath);
+                            targetFolder.DeleteChildItem(RefreshTargetFolder(outputPst, updatedCurrentFolderPath).EntryId);
                         }
                         catch (Exception ex)
                         {
@@ -4036,8 +4057,8 @@ namespace PstMergeApp.ViewModels
         /// Split join: every source gets a uniquely named top-level folder in the current part and
         /// is copied by CopyPstUnderParentWithSplit, which may roll over into new parts. Missing
         /// sources are skipped without a status update; as in split merge, the last part is
-        /// cleaned, the part count stored and the open part disposed, and exceptions are only
-        /// logged.
+        /// cleaned, the part count stored and the open part disposed, and exceptions are logged
+        /// and raise the failure and stop flags.
         /// </summary>
         private void JoinMultiplePstFilesWithSplit( List<string> pstPaths, string baseOutputPath, FilterViewModel filterVM, long splitSizeBytes,Action<int> progressCallback = null)
         {
@@ -4174,6 +4195,8 @@ namespace PstMergeApp.ViewModels
             catch (Exception ex)
             {
                 CLogger.GetObject().WriteLog(ex.Message);
+                _isMergeFailed = true;
+                _isProcessStopped = true;
             }
             finally
             {
@@ -4376,7 +4399,8 @@ namespace PstMergeApp.ViewModels
             }
             foreach (FolderInfo subFolder in currentSubFolders)
             {
-                isFolderToBePreserved = true;
+                // Each child has its own flag; a kept child also keeps this folder.
+                bool isSubFolderToBePreserved = true;
 
                 string currentSubPath = CurrentFolderPathForDict + subFolder.DisplayName;
                 string subFolderName = subFolder.DisplayName?.Trim().ToLower() ?? "";
@@ -4430,15 +4454,16 @@ namespace PstMergeApp.ViewModels
                     updatedCurrentFolderPath,
                     destSubFolder,
                     currentSubPath,
-                     ref isFolderToBePreserved,
+                     ref isSubFolderToBePreserved,
                     Dict_ForSubjectDuplicacy,
                     progressItemCopied
                 );
+                isFolderToBePreserved |= isSubFolderToBePreserved;
 
                 // Both the parent and the child are looked up again in the current part, because a
                 // rollover inside the recursive call may have closed the part that targetFolder
                 // and destSubFolder belong to.
-                if (!isFolderToBePreserved)
+                if (!isSubFolderToBePreserved)
                 {
                     try
                     {
@@ -5111,11 +5136,11 @@ asposeLic.SetLicense(ms);
 
         /// <summary>
         /// Detects duplicates only in target folders of class IPF.Note. For each ticked criterion
-        /// it builds a prefixed key from CurrentFilterViewModel and the message; if any one key was
-        /// already seen in this target folder the message is a duplicate, otherwise all its keys
-        /// are recorded. Example: with subject and sender address ticked, a second message titled
-        /// "Hi" from a different sender is still a duplicate because the subject key matches. With
-        /// no usable keys, or on an error, the message is never a duplicate.
+        /// it builds a prefixed key from CurrentFilterViewModel and the message; if all its keys
+        /// together were already seen in this target folder the message is a duplicate, otherwise
+        /// they are recorded. Example: with subject and sender address ticked, a second message
+        /// titled "Hi" from a different sender is not a duplicate, since only the subject matches.
+        /// With no usable keys, or on an error, the message is never a duplicate.
         /// </summary>
         private bool isDuplicateMesssage(
     Dictionary<FolderInfo, HashSet<string>> duplicateDict,
@@ -5189,18 +5214,9 @@ asposeLic.SetLicense(ms);
                 if (newItems.Count == 0)
                     return false;
 
-                foreach (var item in newItems)
-                {
-                    if (hashSet.Contains(item))
-                        return true;
-                }
-
-                foreach (var item in newItems)
-                {
-                    hashSet.Add(item);
-                }
-
-                return false;
+                // The keys are joined into one, so only a message that matches on every ticked
+                // criterion is a duplicate; the normalised keys hold no line break.
+                return !hashSet.Add(string.Join("\n", newItems));
             }
             catch (Exception ex)
             {

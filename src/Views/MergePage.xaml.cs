@@ -92,6 +92,7 @@ namespace PstMergeApp.Views
             }
             catch (Exception ex)
             {
+                MessageBox.Show("Unable to open destination path:\n" + ex.Message, CToolDetails.ToolTile, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         private void ScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)

@@ -94,6 +94,15 @@ namespace PstMergeApp.Tests
         }
 
         [Fact]
+        public void NoSelectedFilesShowsAnEmptyTree()
+        {
+            var view = new ViewViewModel(null, _main.m_dictForFolderSelection, _main);
+
+            Assert.Empty(Assert.Single(view.Nodes).Children);
+            Assert.Empty(view.SelectedFiles);
+        }
+
+        [Fact]
         public void FolderIconsFollowTheirNames()
         {
             var b = View(B).Nodes[0].Children[0];
