@@ -58,20 +58,20 @@ namespace PstMergeApp.Models
             }
         }
 
-        private bool _isSelectedfile;
+        private bool _isSelected;
         public bool IsSelected
         {
-            get => _isSelectedfile;
+            get => _isSelected;
             set
             {
                 // SetProperty reports true only on a real change, so the callback fires once per
                 // changed node, parent before children, and a child already holding the value does
                 // not pass it on to its own subtree.
-                if (SetProperty(ref _isSelectedfile, value))
+                if (SetProperty(ref _isSelected, value))
                 {
                     SelectionChanged?.Invoke(this,value);
-                    foreach (var f1 in Children)
-                        f1.IsSelected = value;
+                    foreach (var child in Children)
+                        child.IsSelected = value;
                 }
             }
         }

@@ -2332,7 +2332,7 @@ namespace PstMergeApp.ViewModels
                     // keeps this folder.
                     bool isSubFolderToBePreserved = true;
                     //only for folder preserved
-                    string FormattedsubFolderPath = sourceFormattedPath + subFolder.DisplayName;
+                    string formattedSubFolderPath = sourceFormattedPath + subFolder.DisplayName;
                     string currentSubFolderPath = currentFolderPath + subFolder.DisplayName;
                     if (ShouldSkipFolder(subFolder, filterVM))
                         continue;
@@ -2367,7 +2367,7 @@ namespace PstMergeApp.ViewModels
                     {
                         try
                         {
-                            if (isNewSubFolder && !m_SetForFolderToBePreservedInDestinationFile.Contains(FormattedsubFolderPath))
+                            if (isNewSubFolder && !m_SetForFolderToBePreservedInDestinationFile.Contains(formattedSubFolderPath))
                             {
                                 targetFolder.DeleteChildItem(destSubFolder.EntryId);
                             }
@@ -4260,13 +4260,13 @@ namespace PstMergeApp.ViewModels
                 _isProcessStopped = true;
                 return;
             }
-            bool iSThisFolderToBeCopiedPreserved = false;
+            bool isThisFolderToBeCopiedPreserved = false;
             if (m_dictForFolderSelection.ContainsKey(CurrentFolderPathForDict))
             {
                 if (m_dictForFolderSelection[CurrentFolderPathForDict])
                 {
                     isFolderToBePreserved = true;
-                    iSThisFolderToBeCopiedPreserved = true;
+                    isThisFolderToBeCopiedPreserved = true;
                 }
                 else
                 {
@@ -4278,7 +4278,7 @@ namespace PstMergeApp.ViewModels
                 isFolderToBePreserved = false;
             }
            
-            if (iSThisFolderToBeCopiedPreserved) {
+            if (isThisFolderToBeCopiedPreserved) {
                 int currentFolderCount = 0;
                 var messages = sourceFolder.GetContents();
 

@@ -407,18 +407,18 @@ namespace PstMergeApp.ViewModels
                 {
                     using var pst = PersonalStorage.FromFile(file.Path);
 
-                    var rootFolder1 = GetSafeSubFolders(pst.RootFolder);
+                    var topFolders = GetSafeSubFolders(pst.RootFolder);
 
 
-                    foreach (var folder1 in rootFolder1)
+                    foreach (var folder in topFolders)
                     {
                         try
                         {
                             // Dictionary keys are the source path with folder names appended and
                             // no separator. For example, C:\a.pst plus Inbox gives C:\a.pstInbox,
                             // and its subfolder Work gives C:\a.pstInboxWork.
-                            string CurrentPathForFolder = file.Path + folder1.DisplayName;
-                            if (IsUnwantedFolder(folder1.DisplayName))
+                            string CurrentPathForFolder = file.Path + folder.DisplayName;
+                            if (IsUnwantedFolder(folder.DisplayName))
                                 continue;
 
 
@@ -426,20 +426,20 @@ namespace PstMergeApp.ViewModels
                             // the recursive totals. For example, an Inbox with 10 items and a Work
                             // subfolder with 5 shows Inbox 10 and Work 5, and adds 15 to the file
                             // node.
-                            int ownCount = GetFolderOwnItemCount(folder1);
-                            int totalCount = GetFolderTotalItemCount(folder1);
+                            int ownCount = GetFolderOwnItemCount(folder);
+                            int totalCount = GetFolderTotalItemCount(folder);
 
                             var folderNode = new SourceNode
                             {
-                                Name = folder1.DisplayName,
-                                FolderInfo = folder1,
+                                Name = folder.DisplayName,
+                                FolderInfo = folder,
                                 IsSelected = true,
 
                                 // show only own item count on folder root node
                                 ItemCount = ownCount,
 
                                 ShowCount = true,
-                                IconPath = GetFolderIconPath(folder1.DisplayName),
+                                IconPath = GetFolderIconPath(folder.DisplayName),
                                 IsExpanded = false
                             };
 
@@ -463,7 +463,7 @@ namespace PstMergeApp.ViewModels
 
                             pstNode.Children.Add(folderNode);
 
-                            BuildFolderTree(folder1, folderNode, CurrentPathForFolder);
+                            BuildFolderTree(folder, folderNode, CurrentPathForFolder);
                         }
                         catch (Exception ex)
                         {
