@@ -2010,7 +2010,7 @@ namespace PstMergeApp.ViewModels
                     // One duplicate dictionary is shared by all sources of the run, keyed by the
                     // target FolderInfo, so duplicate keys recorded for one source are still
                     // present when the next one is copied.
-                    Dictionary<FolderInfo, HashSet<string>> Dict_ForSubjectDuplicacy = new Dictionary<FolderInfo, HashSet<string>>();
+                    Dictionary<FolderInfo, HashSet<string>> duplicateDict = new Dictionary<FolderInfo, HashSet<string>>();
 
                     foreach (string pstPath in selectedFiles)
                     {
@@ -2108,7 +2108,7 @@ namespace PstMergeApp.ViewModels
                                     outputPst.RootFolder,
                                     pst,
                                     filterVM,
-                                    Dict_ForSubjectDuplicacy,
+                                    duplicateDict,
                                     sourceDisplayName,pstPath,
                                     ref isFolderToBePreserved,
                                     CurrentFolderPathForDict,
@@ -2176,7 +2176,7 @@ namespace PstMergeApp.ViewModels
         /// destination folder should be kept; the caller deletes it otherwise, when it created it
         /// and the formatted path was not recorded as preserved.
         /// </summary>
-        private int CopyAllFolders(FolderInfo sourceFolder, FolderInfo targetFolder, PersonalStorage sourcePst, FilterViewModel filterVM, Dictionary<FolderInfo, HashSet<string>> Dict_ForSubjectDuplicacy, string currentFolderPath, string pstPath, ref bool isFolderToBePreserved,string desPath, Action<int> progressItemCopied = null)
+        private int CopyAllFolders(FolderInfo sourceFolder, FolderInfo targetFolder, PersonalStorage sourcePst, FilterViewModel filterVM, Dictionary<FolderInfo, HashSet<string>> duplicateDict, string currentFolderPath, string pstPath, ref bool isFolderToBePreserved,string desPath, Action<int> progressItemCopied = null)
         {
             int copiedCount = 0;
             try
@@ -2275,7 +2275,7 @@ namespace PstMergeApp.ViewModels
 
                                 // The duplicate check runs only after the type and date filters,
                                 // so skipped messages never add keys to the duplicate set.
-                                if (isDuplicateMesssage(Dict_ForSubjectDuplicacy, msg, targetFolder))
+                                if (isDuplicateMesssage(duplicateDict, msg, targetFolder))
                                 {
                                     if (_isStopRequested)
                                     {
@@ -2351,7 +2351,7 @@ namespace PstMergeApp.ViewModels
                         destSubFolder,
                         sourcePst,
                         filterVM,
-                        Dict_ForSubjectDuplicacy,
+                        duplicateDict,
                         currentSubFolderPath,
                         pstPath,
                         ref isSubFolderToBePreserved,
@@ -2477,7 +2477,7 @@ namespace PstMergeApp.ViewModels
                     int processedItems = 0;
                     int processedPstCount = 0;
                     bool isPstFilesEmpty = false;
-                    Dictionary<FolderInfo, HashSet<string>> Dict_ForSubjectDuplicacy = new Dictionary<FolderInfo, HashSet<string>>();
+                    Dictionary<FolderInfo, HashSet<string>> duplicateDict = new Dictionary<FolderInfo, HashSet<string>>();
 
                     foreach (string pstPath in pstPaths)
                     {
@@ -2568,7 +2568,7 @@ namespace PstMergeApp.ViewModels
                                    parentFolder,
                                    pst,
                                    filterVM,
-                                   Dict_ForSubjectDuplicacy,
+                                   duplicateDict,
                                    pstPath,
                                    pstPath,ref isFolderToBePreserved,
                                    (copied) =>
@@ -3007,7 +3007,7 @@ namespace PstMergeApp.ViewModels
         /// and no preserved-path set, since every source has its own parent folder. A failing
         /// message also raises _isMergeFailed, which Join later reports as a failed run.
         /// </summary>
-        private int CopyPstUnderParentWithInfo(FolderInfo sourceRoot, FolderInfo destinationParent, PersonalStorage sourcePst, FilterViewModel filterVM, Dictionary<FolderInfo, HashSet<string>> Dict_ForSubjectDuplicacy, string currentFolderPath, string pstPath, ref bool isFolderToBePreserved, Action<int> progressItemCopied = null)
+        private int CopyPstUnderParentWithInfo(FolderInfo sourceRoot, FolderInfo destinationParent, PersonalStorage sourcePst, FilterViewModel filterVM, Dictionary<FolderInfo, HashSet<string>> duplicateDict, string currentFolderPath, string pstPath, ref bool isFolderToBePreserved, Action<int> progressItemCopied = null)
         {
             int copiedCount = 0;
             try
@@ -3080,7 +3080,7 @@ namespace PstMergeApp.ViewModels
                                 if (ShouldSkipMessage(msg, filterVM))
                                     continue;
 
-                                if (isDuplicateMesssage(Dict_ForSubjectDuplicacy, msg, destinationParent))
+                                if (isDuplicateMesssage(duplicateDict, msg, destinationParent))
                                 {
                                     Application.Current.Dispatcher.Invoke(() =>
                                     {
@@ -3151,7 +3151,7 @@ namespace PstMergeApp.ViewModels
                         destSubFolder,
                         sourcePst,
                         filterVM,
-                        Dict_ForSubjectDuplicacy,
+                        duplicateDict,
                         currentSubFolderPath,
                         pstPath,
                         ref isSubFolderToBePreserved,
@@ -3361,7 +3361,7 @@ namespace PstMergeApp.ViewModels
             m_outputFolderSelectionKeyMap.Clear();
 
             long currentPartEstimatedSize = 0;
-            var Dict_ForSubjectDuplicacy = new Dictionary<FolderInfo, HashSet<string>>();
+            var duplicateDict = new Dictionary<FolderInfo, HashSet<string>>();
 
             try
             {
@@ -3404,7 +3404,7 @@ namespace PstMergeApp.ViewModels
                                 pstPath,
                                 currentFolderPath,
                                 currentTargetFolder,
-                                CurrentFolderPathForDict,ref isFolderToBePreserved,Dict_ForSubjectDuplicacy,
+                                CurrentFolderPathForDict,ref isFolderToBePreserved,duplicateDict,
                                 (copied) =>
                                 {
                                     processedItems += copied;
@@ -3471,7 +3471,7 @@ namespace PstMergeApp.ViewModels
                         if (!m_outputFolderSelectionKeyMap.ContainsKey(folderKey))
                         {
                             // Untracked root folder: keep it, only check its subfolders.
-                            RemoveAllSubFolders(folder);
+                            RemoveUnSelectedSubFolders(folder);
                             continue;
                         }
 
@@ -3482,13 +3482,13 @@ namespace PstMergeApp.ViewModels
                         if (m_dictForFolderSelection.ContainsKey(selectionKey) &&
                             m_dictForFolderSelection[selectionKey] == false)
                         {
-                            RemoveAllSubFolders(folder);
+                            RemoveUnSelectedSubFolders(folder);
                             if (folder.GetSubFolders().Count == 0)
                                 rootfolder.DeleteChildItem(folder.EntryId);
                         }
                         else
                         {
-                            RemoveAllSubFolders(folder);
+                            RemoveUnSelectedSubFolders(folder);
                         }
                     }
                     catch (Exception ex)
@@ -3507,7 +3507,7 @@ namespace PstMergeApp.ViewModels
         /// selection entry is false, and that keep no subfolder, are deleted; all others are kept
         /// and searched further.
         /// </summary>
-        private void RemoveAllSubFolders(FolderInfo parentFolder)
+        private void RemoveUnSelectedSubFolders(FolderInfo parentFolder)
         {
             try
             {
@@ -3522,7 +3522,7 @@ namespace PstMergeApp.ViewModels
 
                         if (!m_outputFolderSelectionKeyMap.ContainsKey(folderKey))
                         {
-                            RemoveAllSubFolders(folder);
+                            RemoveUnSelectedSubFolders(folder);
                             continue;
                         }
 
@@ -3531,13 +3531,13 @@ namespace PstMergeApp.ViewModels
                         if (m_dictForFolderSelection.ContainsKey(selectionKey) &&
                             m_dictForFolderSelection[selectionKey] == false)
                         {
-                            RemoveAllSubFolders(folder);
+                            RemoveUnSelectedSubFolders(folder);
                             if (folder.GetSubFolders().Count == 0)
                                 parentFolder.DeleteChildItem(folder.EntryId);
                         }
                         else
                         {
-                            RemoveAllSubFolders(folder);
+                            RemoveUnSelectedSubFolders(folder);
                         }
                     }
                     catch (Exception ex)
@@ -3577,11 +3577,10 @@ namespace PstMergeApp.ViewModels
         /// Copies one source folder's messages into the current part and recurses into its
         /// subfolders. Before each message it compares the current part's size on disk plus an
         /// estimated message size with the limit and, when exceeded, closes the part and continues
-        /// in a new one at the same folder path. The selection key arrives as currentFilePath and
-        /// decides, as in CopyAllFolders, whether items are copied and whether the caller deletes
-        /// the destination folder.
+        /// in a new one at the same folder path. The selection key decides, as in CopyAllFolders,
+        /// whether items are copied and whether the caller deletes the destination folder.
         /// </summary>
-        private void CopyAllFoldersWithSplit(FolderInfo sourceFolder, PersonalStorage sourcePst, FilterViewModel filterVM, string baseOutputPath, long splitSizeBytes, ref long currentPartEstimatedSize, ref int partNumber, ref PersonalStorage outputPst, string pstPath, List<string> currentFolderPath, FolderInfo targetFolder, string currentFilePath, ref bool isFolderToBePreserved, Dictionary<FolderInfo, HashSet<string>> Dict_ForSubjectDuplicacy, Action<int> progressItemCopied = null)
+        private void CopyAllFoldersWithSplit(FolderInfo sourceFolder, PersonalStorage sourcePst, FilterViewModel filterVM, string baseOutputPath, long splitSizeBytes, ref long currentPartEstimatedSize, ref int partNumber, ref PersonalStorage outputPst, string pstPath, List<string> currentFolderPath, FolderInfo targetFolder, string selectionKey, ref bool isFolderToBePreserved, Dictionary<FolderInfo, HashSet<string>> duplicateDict, Action<int> progressItemCopied = null)
         {
             var licenceController = new LicenseApi.LicenseController(CToolDetails.ToolId, CToolDetails.ToolName);
             var toolVersion = licenceController.GetLicenceStatus(150000);
@@ -3626,9 +3625,9 @@ namespace PstMergeApp.ViewModels
             }
 
             bool isThisFolderToBeCopiedPreserved = false;
-            if (m_dictForFolderSelection.ContainsKey(currentFilePath))
+            if (m_dictForFolderSelection.ContainsKey(selectionKey))
             {
-                if (m_dictForFolderSelection[currentFilePath])
+                if (m_dictForFolderSelection[selectionKey])
                 {
                     isFolderToBePreserved = true;
                     isThisFolderToBeCopiedPreserved = true;
@@ -3740,7 +3739,7 @@ namespace PstMergeApp.ViewModels
 
                             // The duplicate dictionary is keyed by FolderInfo, so after a rollover
                             // the new part's folder starts with its own key set.
-                            if (isDuplicateMesssage(Dict_ForSubjectDuplicacy, msg, targetFolder))
+                            if (isDuplicateMesssage(duplicateDict, msg, targetFolder))
                             {
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
@@ -3783,7 +3782,7 @@ namespace PstMergeApp.ViewModels
                     // folder.
                     bool isSubFolderToBePreserved = true;
 
-                    string currentSubPath = currentFilePath + subFolder.DisplayName;
+                    string currentSubPath = selectionKey + subFolder.DisplayName;
                     string subFolderName = subFolder.DisplayName?.Trim().ToLower() ?? "";
 
                     if (filterVM.ExcludeDeletedFolder)
@@ -3832,7 +3831,7 @@ namespace PstMergeApp.ViewModels
                         destSubFolder,
                         currentSubPath,
                         ref isSubFolderToBePreserved,
-                        Dict_ForSubjectDuplicacy,
+                        duplicateDict,
                         progressItemCopied
                     );
                     isFolderToBePreserved |= isSubFolderToBePreserved;
@@ -4123,7 +4122,7 @@ namespace PstMergeApp.ViewModels
             m_outputFolderSelectionKeyMap.Clear();
 
             long currentPartEstimatedSize = 0;
-            var Dict_ForSubjectDuplicacy = new Dictionary<FolderInfo, HashSet<string>>();
+            var duplicateDict = new Dictionary<FolderInfo, HashSet<string>>();
             try
             {
                 foreach (string pstPath in pstPaths)
@@ -4171,7 +4170,7 @@ namespace PstMergeApp.ViewModels
                             parentFolder,
                             PstPath,
                             ref isFolderToBePreserved
-                            ,Dict_ForSubjectDuplicacy,
+                            ,duplicateDict,
                             (copied) =>
                             {
                                 processedItems += copied;
@@ -4210,7 +4209,7 @@ namespace PstMergeApp.ViewModels
         /// repeated below, and on rollover the folder map is cleared and only the current folder is
         /// tracked again.
         /// </summary>
-        private void CopyPstUnderParentWithSplit(FolderInfo sourceFolder, PersonalStorage sourcePst, FilterViewModel filterVM, string baseOutputPath, long splitSizeBytes, ref long currentPartEstimatedSize, ref int partNumber, ref PersonalStorage outputPst, string pstPath, List<string> currentFolderPath, FolderInfo targetFolder, string CurrentFolderPathForDict, ref bool isFolderToBePreserved,Dictionary<FolderInfo, HashSet<string>> Dict_ForSubjectDuplicacy , Action<int> progressItemCopied = null)
+        private void CopyPstUnderParentWithSplit(FolderInfo sourceFolder, PersonalStorage sourcePst, FilterViewModel filterVM, string baseOutputPath, long splitSizeBytes, ref long currentPartEstimatedSize, ref int partNumber, ref PersonalStorage outputPst, string pstPath, List<string> currentFolderPath, FolderInfo targetFolder, string CurrentFolderPathForDict, ref bool isFolderToBePreserved,Dictionary<FolderInfo, HashSet<string>> duplicateDict , Action<int> progressItemCopied = null)
         {
             var licenceController = new LicenseApi.LicenseController(CToolDetails.ToolId, CToolDetails.ToolName);
             var toolVersion = licenceController.GetLicenceStatus(150000);
@@ -4303,7 +4302,7 @@ namespace PstMergeApp.ViewModels
                             if (ShouldSkipMessage(msg, filterVM))
                                 continue;
 
-                            if (isDuplicateMesssage(Dict_ForSubjectDuplicacy, msg, targetFolder))
+                            if (isDuplicateMesssage(duplicateDict, msg, targetFolder))
                             {
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
@@ -4455,7 +4454,7 @@ namespace PstMergeApp.ViewModels
                     destSubFolder,
                     currentSubPath,
                      ref isSubFolderToBePreserved,
-                    Dict_ForSubjectDuplicacy,
+                    duplicateDict,
                     progressItemCopied
                 );
                 isFolderToBePreserved |= isSubFolderToBePreserved;
