@@ -34,9 +34,7 @@ namespace PstMergeApp.Logger
 
         private CLogger()
         {
-            int nId;
-            nId = System.Diagnostics.Process.GetCurrentProcess().Id;
-            m_FileName = "Pprt" + nId.ToString();
+            m_FileName = "Pprt" + Process.GetCurrentProcess().Id;
             this.m_objMutex = new Mutex(false, "SPMA" + this.m_FileName);
         }
 
@@ -81,14 +79,13 @@ namespace PstMergeApp.Logger
                 // rollover.
                 if (string.IsNullOrEmpty(CurrentFilePath))
                 {
-                    string delimiter1 = m_FileName;
-                    string[] parts1 =
+                    string[] fileNameParts =
                     {
                         // Date
                         DateTime.Now.ToString("yyyyMMdd_HHmmss"),
                         ".txt"
                     };
-                    string fileName = string.Join(delimiter1, parts1);
+                    string fileName = string.Join(m_FileName, fileNameParts);
                     CurrentFilePath = GetLogFilePath(fileName);
                 }
 
@@ -103,14 +100,13 @@ namespace PstMergeApp.Logger
                 // current second.
                 if (fileInfo.Length > m_MaxFileSize)
                 {
-                    string delimiter2 = m_FileName;
-                    string[] parts2 =
+                    string[] fileNameParts =
                     {
                         // Date
                         DateTime.Now.ToString("yyyyMMdd_HHmmss"),
                         ".txt"
                     };
-                    string fileName = string.Join(delimiter2, parts2);
+                    string fileName = string.Join(m_FileName, fileNameParts);
 
                     CurrentFilePath = GetLogFilePath(fileName);
                 }

@@ -2062,7 +2062,6 @@ namespace PstMergeApp.ViewModels
                                 }
 
                                 bool isFolderToBePreserved = true;
-                                string sourceDisplayName = pstPath;
                                 // The allowed classes are added for every source but the set is
                                 // cleared only at the start of the method, so it keeps growing
                                 // within a run; the empty entry lets folders with no container
@@ -2101,17 +2100,15 @@ namespace PstMergeApp.ViewModels
                                 // empty string as the formatted-path prefix, so the root's
                                 // selection key is the PST path itself and formatted paths start
                                 // at the root's display name.
-                                string CurrentFolderPathForDict = "";
-
                                 itemCount = CopyAllFolders(
                                     pst.RootFolder,
                                     outputPst.RootFolder,
                                     pst,
                                     filterVM,
                                     duplicateDict,
-                                    sourceDisplayName,pstPath,
+                                    pstPath,pstPath,
                                     ref isFolderToBePreserved,
-                                    CurrentFolderPathForDict,
+                                    "",
                                     (copied) =>
                                     {
                                         // processedItems is captured by the lambda and keeps
@@ -2531,7 +2528,6 @@ namespace PstMergeApp.ViewModels
                                 var parentFolder = outputPst.RootFolder.AddSubFolder(rootFolderName);
 
                                 bool isFolderToBePreserved = true;
-                                string sourceDisplayName = pstPath;
                                 if (filterVM.MailChecked)
                                 {
                                     m_SetForAllwedFolderForProcess.Add("IPF.Note");
@@ -4151,9 +4147,6 @@ namespace PstMergeApp.ViewModels
                         // The path starts with the unique top-level name so that a rollover
                         // recreates the same top folder in the new part.
                         var currentFolderPath = new List<string> { rootFolderName };
-                        // The source path is also the root selection key, as in
-                        // JoinMultiplePstFiles.
-                        string PstPath = pstPath;
 
                         bool isFolderToBePreserved = true;
                         CopyPstUnderParentWithSplit(
@@ -4168,7 +4161,9 @@ namespace PstMergeApp.ViewModels
                             pstPath,
                             currentFolderPath,
                             parentFolder,
-                            PstPath,
+                            // The source path is also the root selection key, as in
+                            // JoinMultiplePstFiles.
+                            pstPath,
                             ref isFolderToBePreserved
                             ,duplicateDict,
                             (copied) =>

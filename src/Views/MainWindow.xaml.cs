@@ -33,7 +33,6 @@ namespace PstMergeApp.Views
         {
             InitializeComponent( );
             this.Title = CToolDetails.ToolTile;
-            this.Title = CToolDetails.ToolTile;
             _mainViewModel = new MainViewModel();
             this.DataContext = _mainViewModel;
             // The view model keeps a reference to the same Frame that NavigateToStep navigates.

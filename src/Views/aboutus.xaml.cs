@@ -22,7 +22,6 @@ namespace PstMergeApp.Views
             
             this.Title=CToolDetails.ToolTile;
             this.ToolName.Text = CToolDetails.ToolName + " v" + CToolDetails.ToolVersion;
-            var purl=new Uri(CToolDetails.HomeLink.ToString());
             this.tbHome.Text = CToolDetails.HomeLink;
             saleslink.Text = CToolDetails.SalesLink;
             supportlink.Text = CToolDetails.SupportLink;
