@@ -3443,8 +3443,8 @@ namespace PstMergeApp.ViewModels
         /// <summary>
         /// Walks the top-level output folders from the last index down, so deleting one does not
         /// shift the folders not yet visited. An untracked folder is kept and only its subtree is
-        /// checked; a tracked folder whose selection entry is explicitly false has its subtree
-        /// checked and is deleted when no subfolder is left in it; otherwise its subtree is checked.
+        /// checked; a tracked folder has its subtree checked and is then deleted when its selection
+        /// entry is explicitly false and no subfolder is left in it.
         /// </summary>
         private void RemoveUnSelectedFoldersFromPst(PersonalStorage DesPst)
         {
@@ -3472,19 +3472,15 @@ namespace PstMergeApp.ViewModels
                         }
 
                         string selectionKey = m_outputFolderSelectionKeyMap[folderKey];
+                        RemoveUnSelectedSubFolders(folder);
 
                         // Folder is tracked but unselected => remove it, unless a selected subfolder
-                        // is still in it once its own subfolders are checked
+                        // is still in it
                         if (m_dictForFolderSelection.ContainsKey(selectionKey) &&
-                            m_dictForFolderSelection[selectionKey] == false)
+                            m_dictForFolderSelection[selectionKey] == false &&
+                            folder.GetSubFolders().Count == 0)
                         {
-                            RemoveUnSelectedSubFolders(folder);
-                            if (folder.GetSubFolders().Count == 0)
-                                rootfolder.DeleteChildItem(folder.EntryId);
-                        }
-                        else
-                        {
-                            RemoveUnSelectedSubFolders(folder);
+                            rootfolder.DeleteChildItem(folder.EntryId);
                         }
                     }
                     catch (Exception ex)
@@ -3523,17 +3519,13 @@ namespace PstMergeApp.ViewModels
                         }
 
                         string selectionKey = m_outputFolderSelectionKeyMap[folderKey];
+                        RemoveUnSelectedSubFolders(folder);
 
                         if (m_dictForFolderSelection.ContainsKey(selectionKey) &&
-                            m_dictForFolderSelection[selectionKey] == false)
+                            m_dictForFolderSelection[selectionKey] == false &&
+                            folder.GetSubFolders().Count == 0)
                         {
-                            RemoveUnSelectedSubFolders(folder);
-                            if (folder.GetSubFolders().Count == 0)
-                                parentFolder.DeleteChildItem(folder.EntryId);
-                        }
-                        else
-                        {
-                            RemoveUnSelectedSubFolders(folder);
+                            parentFolder.DeleteChildItem(folder.EntryId);
                         }
                     }
                     catch (Exception ex)

@@ -73,7 +73,6 @@ namespace PstMergeApp.ViewModels
             ChangePathCommand = new RelayCommand(_ => ChangePath());
             OpenPasswordWindowCommand = new RelayCommand(_ => OpenPasswordWindow());
 
-            SelectedFiles = selectedFiles ?? SelectedFiles;
             _dictForFolderSelection = dictForFolderSelection;
             LoadSelectedFilesInTreeView();
 
